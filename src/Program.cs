@@ -82,7 +82,7 @@ internal static class Program
 
     private static async Task<int> RunInteractiveAsync(Dictionary<string, string> parsed)
     {
-        var savedToken = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jalvolor", "authtoken");
+        var savedToken = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Jalvolor", "authtoken");
         var token = parsed.GetValueOrDefault("--authtoken")
             ?? (File.Exists(savedToken) ? File.ReadAllText(savedToken) : AnsiConsole.Prompt(new TextPrompt<string>("AuthToken:").Secret()));
         // The same rule as headless mode; the environment plays no part here.

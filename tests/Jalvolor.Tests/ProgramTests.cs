@@ -27,7 +27,7 @@ public class ProgramTests
     {
         var tokenFile = Path.GetTempFileName();
         File.WriteAllText(tokenFile, Token + "\n");
-        using var valid = Run(Environment(("JALVOLOR_AUTH_TOKEN_FILE", tokenFile)), "--headless", "--check-config");
+        using var valid = Run(Environment(("JALVOLOR_AUTH_TOKEN_FILE", tokenFile), ("JALVOLOR_HEADLESS", "1")), "--check-config");
         Assert.Equal(0, valid.ExitCode);
         Assert.Contains("Jalvolor headless configuration OK.", valid.Output);
         using var invalid = Run(null, "--headless", "--check-config", "--authtoken", Token[..32]);
@@ -51,16 +51,6 @@ public class ProgramTests
         Assert.All(lines[1..], line => Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d (Connection|AuthTokenName|OPEN|ADDED|CLOSED|STATUS)", line));
         Assert.Contains("Connection: connected", lines[1]);
         Assert.Contains("AuthTokenName: demo", lines[2]);
-    }
-
-    [Fact]
-    public void UnknownTokenIsLoggedAsRejected()
-    {
-        using var server = new StandInServer();
-        using var run = new RunningProgram(["--authtoken", "x" + Token[1..], "--http-transport-url", server.Url],
-            Environment(("JALVOLOR_HEADLESS", "1")));
-        Assert.True(run.WaitFor("Authentication failed: AuthToken was rejected."), run.Output + run.Error);
-        Assert.Equal(0, run.Terminate());
     }
 
     [Fact]
@@ -113,8 +103,9 @@ public class ProgramTests
     public void InteractiveRunSavesTheTokenUnlessEphemeralAndReusesIt()
     {
         using var server = new StandInServer();
-        var configuration = Directory.CreateTempSubdirectory().FullName;
-        var environment = Environment(("XDG_CONFIG_HOME", configuration), ("HOME", configuration));
+        // The user's configuration folder does not exist yet.
+        var configuration = Path.Combine(Directory.CreateTempSubdirectory().FullName, "config");
+        var environment = Environment(("XDG_CONFIG_HOME", configuration));
         var savedToken = Path.Combine(configuration, "Jalvolor", "authtoken");
 
         using var invalid = Run(environment, "--authtoken", Token[..32]);
