@@ -65,7 +65,7 @@ public sealed class ProxyConfiguration
 
     public static ProxyConfiguration FromEnvironment(Func<string, string?> environment)
     {
-        ProxyRoute Route(params string[] names)
+        ProxyRoute FirstSet(params string[] names)
         {
             // The first non-empty variable in the listed order decides the route.
             foreach (var name in names)
@@ -78,9 +78,9 @@ public sealed class ProxyConfiguration
             return new(null, "direct");
         }
 
-        var http = Route("http_proxy", "HTTP_PROXY", "all_proxy", "ALL_PROXY");
-        var https = Route("https_proxy", "HTTPS_PROXY", "all_proxy", "ALL_PROXY");
-        var raw = Route("all_proxy", "ALL_PROXY", "https_proxy", "HTTPS_PROXY", "http_proxy", "HTTP_PROXY");
+        var http = FirstSet("http_proxy", "HTTP_PROXY", "all_proxy", "ALL_PROXY");
+        var https = FirstSet("https_proxy", "HTTPS_PROXY", "all_proxy", "ALL_PROXY");
+        var raw = FirstSet("all_proxy", "ALL_PROXY", "https_proxy", "HTTPS_PROXY", "http_proxy", "HTTP_PROXY");
         // The raw route reads every variable, so no raw proxy means none is set at all.
         if (raw.Proxy is null)
             throw new ArgumentException("--proxy env: none of http_proxy, https_proxy or all_proxy (or their upper-case forms) is set.");
