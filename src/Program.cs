@@ -83,11 +83,11 @@ internal static class Program
     private static async Task<int> RunInteractiveAsync(Dictionary<string, string> parsed)
     {
         var savedToken = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Jalvolor", "authtoken");
-        var token = parsed.GetValueOrDefault("--authtoken")
-            ?? (File.Exists(savedToken) ? File.ReadAllText(savedToken) : AnsiConsole.Prompt(new TextPrompt<string>("AuthToken:").Secret()));
+        var saved = File.Exists(savedToken) ? File.ReadAllText(savedToken) : null;
+        var token = parsed.GetValueOrDefault("--authtoken") ?? saved ?? AnsiConsole.Prompt(new TextPrompt<string>("AuthToken:").Secret());
         // The same rule as headless mode; the environment plays no part here.
         token = HeadlessOptions.ReadToken(["--authtoken=" + token], _ => null);
-        if (!parsed.ContainsKey("--ephemeral-token") && (!File.Exists(savedToken) || File.ReadAllText(savedToken) != token))
+        if (!parsed.ContainsKey("--ephemeral-token") && token != saved)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(savedToken)!);
             File.WriteAllText(savedToken, token);
