@@ -104,23 +104,23 @@ public static class CliHelp
         var border = mode == HelpRenderMode.Fancy ? TableBorder.Rounded : TableBorder.Ascii;
 
         SectionHeader("Common", mode);
-        var table1 = BuildTable(border);
-        table1.AddRow("[bold]--help[/], -h", "Show this help and exit.", "jalvolor --help");
-        table1.AddRow("[bold]--version[/]", "Print Jalvolor version and exit.", "jalvolor --version");
+        var commonTable = BuildTable(border);
+        commonTable.AddRow("[bold]--help[/], -h", "Show this help and exit.", "jalvolor --help");
+        commonTable.AddRow("[bold]--version[/]", "Print Jalvolor version and exit.", "jalvolor --version");
         // The token sample here is only an illustration of the flag; ReadToken checks for exactly
         // 33 characters.
-        table1.AddRow("[bold]--authtoken[/] <TOKEN>", "Authentication token (33 chars). If omitted, you’ll be prompted or saved token is used.", "jalvolor --authtoken 1234567890ABCDEFGHIJKLMNO12345");
-        AnsiConsole.Write(table1);
+        commonTable.AddRow("[bold]--authtoken[/] <TOKEN>", "Authentication token (33 chars). If omitted, you’ll be prompted or saved token is used.", "jalvolor --authtoken 1234567890ABCDEFGHIJKLMNO12345");
+        AnsiConsole.Write(commonTable);
         AnsiConsole.MarkupLine("[bold]--ephemeral-token[/]: Do not persist token changes (temporary sessions).");
         AnsiConsole.MarkupLine("[bold]--headless[/]: Run without prompts. Read credentials with [bold]--authtoken-file[/] or JALVOLOR_AUTH_TOKEN_FILE.");
         AnsiConsole.MarkupLine("[bold]--headless --check-config[/]: Validate the token file locally without connecting.");
         AnsiConsole.MarkupLine("[bold]--debug[/]: Enable headless mode and proxy diagnostics on stderr, including Release builds. Credentials are omitted.");
 
         SectionHeader("Network", mode);
-        var table2 = BuildTable(border);
-        table2.AddRow("[bold]--network[/]", "Check active connections and show guidance (exits after info).", "jalvolor --network");
-        table2.AddRow("[bold]--net[/] <NAME>, [bold]--ip[/] <ADDRESS>", "Pin a specific provider and IP globally (requires both).", "jalvolor --net MyLTE --ip 10.10.10.5");
-        AnsiConsole.Write(table2);
+        var networkTable = BuildTable(border);
+        networkTable.AddRow("[bold]--network[/]", "Check active connections and show guidance (exits after info).", "jalvolor --network");
+        networkTable.AddRow("[bold]--net[/] <NAME>, [bold]--ip[/] <ADDRESS>", "Pin a specific provider and IP globally (requires both).", "jalvolor --net MyLTE --ip 10.10.10.5");
+        AnsiConsole.Write(networkTable);
 
         // The proxy lines are shared with RenderPlain, so proxy help is edited in one place for
         // both modes.
@@ -128,13 +128,13 @@ public static class CliHelp
             AnsiConsole.WriteLine(line);
 
         SectionHeader("Service Management", mode);
-        var table3 = BuildTable(border);
-        table3.AddRow("[bold]--install-service[/]", "Install Jalvolor as a system service.", "jalvolor --install-service --authtoken 123...");
-        table3.AddRow("[bold]--start-service[/]", "Start the installed Jalvolor service.", "jalvolor --start-service --authtoken 123...");
-        table3.AddRow("[bold]--stop-service[/]", "Stop the Jalvolor service.", "jalvolor --stop-service --authtoken 123...");
-        table3.AddRow("[bold]--remove-service[/]", "Uninstall the Jalvolor service.", "jalvolor --remove-service --authtoken 123...");
-        table3.AddRow("[bold]--status-service[/]", "Show service status.", "jalvolor --status-service --authtoken 123...");
-        AnsiConsole.Write(table3);
+        var serviceTable = BuildTable(border);
+        serviceTable.AddRow("[bold]--install-service[/]", "Install Jalvolor as a system service.", "jalvolor --install-service --authtoken 123...");
+        serviceTable.AddRow("[bold]--start-service[/]", "Start the installed Jalvolor service.", "jalvolor --start-service --authtoken 123...");
+        serviceTable.AddRow("[bold]--stop-service[/]", "Stop the Jalvolor service.", "jalvolor --stop-service --authtoken 123...");
+        serviceTable.AddRow("[bold]--remove-service[/]", "Uninstall the Jalvolor service.", "jalvolor --remove-service --authtoken 123...");
+        serviceTable.AddRow("[bold]--status-service[/]", "Show service status.", "jalvolor --status-service --authtoken 123...");
+        AnsiConsole.Write(serviceTable);
 
         AnsiConsole.Write(new Rule());
         AnsiConsole.MarkupLine("[bold]Notes[/]:");
