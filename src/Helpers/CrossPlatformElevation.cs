@@ -169,9 +169,8 @@ public static class CrossPlatformElevation
         euid = -1;
         try
         {
-            uint v = geteuid();
             // A uid above int.MaxValue turns negative in the cast and so never equals zero.
-            euid = (int)v;
+            euid = (int)geteuid();
             return true;
         }
         catch (DllNotFoundException)
